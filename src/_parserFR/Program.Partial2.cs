@@ -23,7 +23,7 @@ namespace ParserFR12
 
 			for (int i = 0; i < args.Length; i++)
 			{
-				var arg = args[i].Replace('/', '\\').Trim().TrimEnd('\\');
+				var arg = args[i].Replace('/', Path.DirectorySeparatorChar).Trim().TrimEnd(Path.DirectorySeparatorChar);
 				int n;
 				var is_number = Int32.TryParse(arg, out n);
 				if (is_number)
@@ -50,10 +50,10 @@ namespace ParserFR12
 				}
 				if (Directory.Exists(arg))
 				{
-					_path_hdr = arg + "\\textStorage.hdr";
-					_path_dat = arg + "\\textStorage.dat";
-					_lay_hdr = arg + "\\layout.hdr";
-					_lay_dat = arg + "\\layout.dat";
+					_path_hdr = arg + Path.DirectorySeparatorChar + "textStorage.hdr";
+					_path_dat = arg + Path.DirectorySeparatorChar + "textStorage.dat";
+					_lay_hdr = arg + Path.DirectorySeparatorChar + "layout.hdr";
+					_lay_dat = arg + Path.DirectorySeparatorChar + "layout.dat";
 					continue;
 				}
 			}
