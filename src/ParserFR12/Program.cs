@@ -100,12 +100,12 @@ namespace ParserFR12
 			}//дальше это понадобится..
 			var bytesLDH = File.ReadAllBytes(_lay_hdr);
 			var bytesLAY = File.ReadAllBytes(_lay_dat);
-			var pPageNum = new int[pages, 2];
+			var pageSize = new int[pages, 2];
 			int ldhO = 72, layO = 0, page;
 			for (page = 0; page < pages; page++)
 			{
-				pPageNum[page, 0] = int4b(ref bytesLAY, layO + 66);
-				pPageNum[page, 1] = int4b(ref bytesLAY, layO + 70);
+				pageSize[page, 0] = int4b(ref bytesLAY, layO + 66);
+				pageSize[page, 1] = int4b(ref bytesLAY, layO + 70);
 				if (page < pages - 1)
 					layO = int4b(ref bytesLDH, ldhO);
 				ldhO += 40;
@@ -219,7 +219,7 @@ namespace ParserFR12
 									if (pgs[lastPage].zns[i].crs[j] != null && !pgs[lastPage].zns[i].crs[j].IsEmpty())
 									{
 										int x1 = pgs[lastPage].zns[i].crs[j].x1, x2 = pgs[lastPage].zns[i].crs[j].x2;
-										int y1 = pPageNum[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y1, y2 = pPageNum[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y2;
+										int y1 = pageSize[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y1, y2 = pageSize[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y2;
 										writer.Write("<rect left=\"" + x1 + "\" top=\"" + y2 + "\" right=\"" + x2 + "\" bottom=\"" + y1 + "\" />\n");
 									}
 								}
@@ -237,7 +237,7 @@ namespace ParserFR12
 										if (pgs[lastPage].zns[i].crs[j] != null && !pgs[lastPage].zns[i].crs[j].IsEmpty() && pgs[lastPage].zns[i].crs[j].IsUncertain())
 										{
 											int x1 = pgs[lastPage].zns[i].crs[j].x1, x2 = pgs[lastPage].zns[i].crs[j].x2;
-											int y1 = pPageNum[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y1, y2 = pPageNum[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y2;
+											int y1 = pageSize[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y1, y2 = pageSize[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y2;
 											writer.Write("<rect left=\"" + x1 + "\" top=\"" + y2 + "\" right=\"" + x2 + "\" bottom=\"" + y1 + "\" />\n");
 										}
 									}
@@ -254,7 +254,7 @@ namespace ParserFR12
 										if (pgs[lastPage].zns[i].crs[j] != null && !pgs[lastPage].zns[i].crs[j].IsEmpty() && pgs[lastPage].zns[i].crs[j].IsCharleader())
 										{
 											int x1 = pgs[lastPage].zns[i].crs[j].x1, x2 = pgs[lastPage].zns[i].crs[j].x2;
-											int y1 = pPageNum[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y1, y2 = pPageNum[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y2;
+											int y1 = pageSize[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y1, y2 = pageSize[lastPage, 1] - pgs[lastPage].zns[i].crs[j].y2;
 											writer.Write("<rect left=\"" + x1 + "\" top=\"" + y2 + "\" right=\"" + x2 + "\" bottom=\"" + y1 + "\" />\n");
 										}
 									}
@@ -404,12 +404,12 @@ namespace ParserFR12
 			} while (tmp > -1);
 			return (off1 > 0 && off2 > 0);
 		}
-		public static void FindNewZone(int b1, int b2, int b3, int b4)
+		public static void FindNewZone(int pages_width, int pages_height, int pages_x, int pages_y)
 		{
 			do
 			{
-				_pos = Array.IndexOf<byte>(_bytes, (byte)b1, _pos + 1);
-				if (_pos == -1 || (b1 == int4b() && b2 == int4b(_pos + 4) && b3 == int4b(_pos + 8) && b4 == int4b(_pos + 12)))
+				_pos = Array.IndexOf<byte>(_bytes, (byte)pages_width, _pos + 1);
+				if (_pos == -1 || (pages_width == int4b() && pages_height == int4b(_pos + 4) && pages_x == int4b(_pos + 8) && pages_y == int4b(_pos + 12)))
 					return;
 			} while (_pos > -1);
 		}
