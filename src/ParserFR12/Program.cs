@@ -24,9 +24,7 @@ namespace ParserFR12
 			for (int i = 0; i < args.Length; i++)
 			{
 				var arg = args[i].Replace('/', Path.DirectorySeparatorChar).Trim().TrimEnd(Path.DirectorySeparatorChar);
-				int n;
-				var is_number = Int32.TryParse(arg, out n);
-				if (is_number)
+				if (Int32.TryParse(arg, out int n))
 				{
 					if (n > 0)
 						_range = n;
@@ -196,7 +194,7 @@ namespace ParserFR12
 				}
 			}
 			var fileName = _range == 1 ? "result00001.bookmarks" : "result.bookmarks";
-			int numFiles = (int)Math.Ceiling((double)pgs.GetLength(0) / (double)_range);
+			int numFiles = (int)Math.Ceiling((double)pgs.GetLength(0) / _range);
 			int lastPage = 0;
 			ReplaceTabs(pages, ref pgs);
 			for (int file = 0; file < numFiles; file++)
